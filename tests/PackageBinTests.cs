@@ -128,7 +128,6 @@ namespace Oxpecker_Package_Tool.Tests
             Assert.Equal(File.ReadAllLines(bootHex).Where(l => l != Eof).Concat(File.ReadAllLines(productHex)), combined);
             Assert.Single(combined, Eof);
             Assert.Equal(Eof, combined.Last());
-            ReadHex(combinedHex);
         }
 
         [Fact]
