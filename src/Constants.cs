@@ -361,7 +361,7 @@ namespace Oxpecker_Package_Tool
                 throw new Exception("templateConfigFile not found");
             }
 
-            FileStream fs = new FileStream(templateConfigFilePath, FileMode.Open);
+            FileStream fs = new FileStream(templateConfigFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             XmlSerializer xs = new XmlSerializer(typeof(OxPackConfig));
             OxPackConfig ox = null;
             try

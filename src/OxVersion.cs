@@ -49,40 +49,42 @@ namespace Oxpecker_Package_Tool
                     FileInfo exe = new FileInfo(versionfilepath); // check version file existence
 
                     _exePath = exe.DirectoryName;
-                    StreamReader version_file_rd = new StreamReader(versionfilepath);
-                    // Each of the first three lines must have the form "label number"; a missing
-                    // line or no space throws, and that exception is rethrown as a plain Exception
-                    // with the same message.
-                    _bootloader_ver = version_file_rd.ReadLine();
-                    _bootloader_ver = _bootloader_ver.Split(' ')[1];
-                    // The version must fit a 16-bit signed integer; a negative value would put a
-                    // sign into the "00" file name format.
-                    if (!Int16.TryParse(_bootloader_ver, out version_dec))
+                    using (StreamReader version_file_rd = new StreamReader(versionfilepath))
                     {
-                        Console.WriteLine("Error: Bad bootloader version: " + _bootloader_ver);
-                        throw new Exception("version error");
-                    }
+                        // Each of the first three lines must have the form "label number"; a missing
+                        // line or no space throws, and that exception is rethrown as a plain Exception
+                        // with the same message.
+                        _bootloader_ver = version_file_rd.ReadLine();
+                        _bootloader_ver = _bootloader_ver.Split(' ')[1];
+                        // The version must fit a 16-bit signed integer; a negative value would put a
+                        // sign into the "00" file name format.
+                        if (!Int16.TryParse(_bootloader_ver, out version_dec))
+                        {
+                            Console.WriteLine("Error: Bad bootloader version: " + _bootloader_ver);
+                            throw new Exception("version error");
+                        }
 
-                    _bootloader_ver_dec = version_dec;
+                        _bootloader_ver_dec = version_dec;
 
-                    _product_ver = version_file_rd.ReadLine();
-                    _product_ver = _product_ver.Split(' ')[1];
-                    if (!Int16.TryParse(_product_ver, out version_dec))
-                    {
-                        Console.WriteLine("Error: Bad project version: " + _product_ver);
-                        throw new Exception("version error");
-                    }
-                    _product_ver_dec = version_dec;
+                        _product_ver = version_file_rd.ReadLine();
+                        _product_ver = _product_ver.Split(' ')[1];
+                        if (!Int16.TryParse(_product_ver, out version_dec))
+                        {
+                            Console.WriteLine("Error: Bad project version: " + _product_ver);
+                            throw new Exception("version error");
+                        }
+                        _product_ver_dec = version_dec;
 
-                    _combined_ver = version_file_rd.ReadLine();
-                    _combined_ver = _combined_ver.Split(' ')[1];
-                    if (!Int16.TryParse(_combined_ver, out version_dec))
-                    {
-                        Console.WriteLine("Error: Bad combined version: " + _combined_ver);
-                        throw new Exception("version error");
+                        _combined_ver = version_file_rd.ReadLine();
+                        _combined_ver = _combined_ver.Split(' ')[1];
+                        if (!Int16.TryParse(_combined_ver, out version_dec))
+                        {
+                            Console.WriteLine("Error: Bad combined version: " + _combined_ver);
+                            throw new Exception("version error");
+                        }
+                        _combined_ver_dec = version_dec;
+                        version_file_rd.Close();
                     }
-                    _combined_ver_dec = version_dec;
-                    version_file_rd.Close();
                 }
 
                 if (constants.IsTemplateConfigurationValid)

@@ -49,6 +49,10 @@ namespace Oxpecker_Package_Tool
             UInt16 base_address;
             UInt32 upper_address;
             UInt32 part_CRC32;
+            StreamWriter b_hex = null;
+            StreamWriter p_hex = null;
+            BinaryReader br_btl = null;
+            BinaryReader PBR = null;
 
             constants = new Constants(_foldername);
             // 16 bytes of the ASCII name-plus-version tag are placed into the image; version_index
@@ -75,8 +79,8 @@ namespace Oxpecker_Package_Tool
                 btl_file_name = System.Text.Encoding.ASCII.GetBytes(ox.BootloaderHexFileName + ox.BootloaderVersion_Dec.ToString("X2"));
                 product_file_name = System.Text.Encoding.ASCII.GetBytes(ox.ProductCodeHexFileName + ox.ProductVersion_Dec.ToString("X2"));
                 combined_file_name = System.Text.Encoding.ASCII.GetBytes(ox.CombinedHexFileName + ox.CombinedVersion_Dec.ToString("X2"));
-                StreamWriter b_hex = new StreamWriter(ox.BootloaderHexFilePath);
-                StreamWriter p_hex = new StreamWriter(ox.ProductCodeHexFilePath);
+                b_hex = new StreamWriter(ox.BootloaderHexFilePath);
+                p_hex = new StreamWriter(ox.ProductCodeHexFilePath);
 
                 /* if there is no BootLoader code, stop */
                 if (!File.Exists(ox.BootloaderBinFilePath))
@@ -111,7 +115,7 @@ namespace Oxpecker_Package_Tool
                 }
 
                 FileStream b_bin = new FileStream(ox.BootloaderBinFilePath, FileMode.Open, FileAccess.Read);
-                BinaryReader br_btl = new BinaryReader(b_bin);
+                br_btl = new BinaryReader(b_bin);
                 int row_num1 = 0;
                 byte ch1;
 
@@ -232,7 +236,7 @@ namespace Oxpecker_Package_Tool
 
 
                 FileStream p_bin_rst = new FileStream(ox.ProductCodeBinFilePath, FileMode.Open, FileAccess.Read);
-                BinaryReader PBR = new BinaryReader(p_bin_rst);
+                PBR = new BinaryReader(p_bin_rst);
 
                 btl_len_rest = (int)(p_bin_rst.Length);
                 version_index = 0x10;
@@ -452,6 +456,18 @@ namespace Oxpecker_Package_Tool
                 Console.WriteLine("Exception: " + ex.Message);
 
                 retval = RetCode.Error;
+            }
+            finally
+            {
+                // Closes what an error left open; after a normal run they are closed already.
+                if (b_hex != null)
+                    b_hex.Close();
+                if (p_hex != null)
+                    p_hex.Close();
+                if (br_btl != null)
+                    br_btl.Close();
+                if (PBR != null)
+                    PBR.Close();
             }
 
             return retval;

@@ -136,7 +136,9 @@ namespace Oxpecker_Package_Tool.Tests
             string root = MakeRoot("TouchGFX", 0x100, 0x200, null);
             WriteConfig(root, "", VersionDef("productcodeVersion") + VersionDef("combinedcodeVersion", version: "4"));
 
-            Assert.Equal(RetCode.Success, new PackageBin(root).Process());
+            // The config is held open for writing by another program that lets others only read it.
+            using (new FileStream(Path.Combine(root, "OxpeckerTemplateConfig.xml"), FileMode.Open, FileAccess.Write, FileShare.Read))
+                Assert.Equal(RetCode.Success, new PackageBin(root).Process());
 
             string hex = Path.Combine(root, "Release", "hex");
             Assert.Equal(new[] { "CAAFIR01-002-A4.hex", "PAAFIR01-002-A3.hex" }, Directory.GetFiles(hex).Select(Path.GetFileName).OrderBy(n => n));
