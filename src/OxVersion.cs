@@ -15,7 +15,7 @@ namespace Oxpecker_Package_Tool
         private string _bootloaderBinFilePath;
         private string _productCodeBinFilePath;
 
-        private string _exePath;
+        private string _rootPath;
 
         private string _bootloader_ver = "na";
         private string _product_ver = "na";
@@ -46,9 +46,9 @@ namespace Oxpecker_Package_Tool
                 short version_dec = 0;
                 if (!constants.IsTemplateConfigurationValid)
                 {
-                    FileInfo exe = new FileInfo(versionfilepath); // check version file existence
+                    FileInfo version_file = new FileInfo(versionfilepath); // check version file existence
 
-                    _exePath = exe.DirectoryName;
+                    _rootPath = version_file.DirectoryName;
                     using (StreamReader version_file_rd = new StreamReader(versionfilepath))
                     {
                         // Each of the first three lines must have the form "label number"; a missing
@@ -91,7 +91,7 @@ namespace Oxpecker_Package_Tool
                 {
                     // Template mode places outputs under the root folder and leaves the decimal
                     // versions at 0, so the embedded tag ends in "00".
-                    _exePath = constants.TemplateConfigurationFileDir;
+                    _rootPath = constants.TemplateConfigurationFileDir;
                     _bootloaderHexFileName = constants.TemplatebootloaderHexFileName();
                     _productCodeHexFileName = constants.TemplateproductcodeHexFileName();
                     _combinedHexFileName = constants.TemplatecombinedcodeHexFileName();
@@ -104,11 +104,11 @@ namespace Oxpecker_Package_Tool
                     _combinedHexFileName = constants.CombinedFilePrefix + _combined_ver_dec.ToString("00") + constants.CombinedFileSuffix;
                 }
                 // All outputs go under <root>\Release\hex and inputs come from <root>\Release\bin.
-                _bootloaderHexFilePath = System.IO.Path.Combine(System.IO.Path.Combine(ExePath, constants.HexOutputSubPath), _bootloaderHexFileName);
-                _productCodeHexFilePath = System.IO.Path.Combine(System.IO.Path.Combine(ExePath, constants.HexOutputSubPath), _productCodeHexFileName);
-                _combinedHexFilePath = System.IO.Path.Combine(System.IO.Path.Combine(ExePath, constants.HexOutputSubPath), _combinedHexFileName);
-                _bootloaderBinFilePath = System.IO.Path.Combine(System.IO.Path.Combine(ExePath, constants.BinaryOutputSubPath), constants.BootloaderBinFileName);
-                _productCodeBinFilePath = System.IO.Path.Combine(System.IO.Path.Combine(ExePath, constants.BinaryOutputSubPath), constants.ProductCodeBinFileName);
+                _bootloaderHexFilePath = System.IO.Path.Combine(System.IO.Path.Combine(RootPath, constants.HexOutputSubPath), _bootloaderHexFileName);
+                _productCodeHexFilePath = System.IO.Path.Combine(System.IO.Path.Combine(RootPath, constants.HexOutputSubPath), _productCodeHexFileName);
+                _combinedHexFilePath = System.IO.Path.Combine(System.IO.Path.Combine(RootPath, constants.HexOutputSubPath), _combinedHexFileName);
+                _bootloaderBinFilePath = System.IO.Path.Combine(System.IO.Path.Combine(RootPath, constants.BinaryOutputSubPath), constants.BootloaderBinFileName);
+                _productCodeBinFilePath = System.IO.Path.Combine(System.IO.Path.Combine(RootPath, constants.BinaryOutputSubPath), constants.ProductCodeBinFileName);
 
             }
             catch (Exception ex)
@@ -171,9 +171,9 @@ namespace Oxpecker_Package_Tool
             get { return _productCodeBinFilePath; }
         }
 
-        public string ExePath
+        public string RootPath
         {
-            get { return _exePath; }
+            get { return _rootPath; }
         }
     }
 }

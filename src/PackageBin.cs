@@ -19,7 +19,7 @@ namespace Oxpecker_Package_Tool
         private const int CRC_BYTE = 4;
         private const string _versionfile = "Oxpecker_version.txt";
         /// <summary>
-        /// Rebuilt on every GetCRC32Str call.
+        /// Rebuilt on every GetCRC32 call.
         /// </summary>
         protected ulong[] Crc32Table;
 
@@ -52,7 +52,7 @@ namespace Oxpecker_Package_Tool
             StreamWriter b_hex = null;
             StreamWriter p_hex = null;
             BinaryReader br_btl = null;
-            BinaryReader PBR = null;
+            BinaryReader br_prd = null;
 
             constants = new Constants(_foldername);
             // 16 bytes of the ASCII name-plus-version tag are placed into the image; version_index
@@ -172,7 +172,7 @@ namespace Oxpecker_Package_Tool
                             // of bytes 0x3000–0xFFFB, stored low byte first.
                             if (btl_len == CRC_BYTE)
                             {
-                                ulong tmpCrc32 = GetCRC32Str();
+                                ulong tmpCrc32 = GetCRC32();
                                 part_CRC32 = (UInt32)tmpCrc32;
                                 ch1 = (byte)(part_CRC32 & 0xFF);
                             }
@@ -218,27 +218,27 @@ namespace Oxpecker_Package_Tool
                 }
 
                 FileStream p_bin = new FileStream(ox.ProductCodeBinFilePath, FileMode.Open, FileAccess.Read);
-                int btl_len_rest = (int)(p_bin.Length);
+                int prd_len_rest = (int)(p_bin.Length);
                 p_bin.Close();
                 int padlen = 0;
                 // Rounds up to a multiple of 16, e.g. 1000 bytes becomes 1008, so every record is
                 // a full 16-byte row.
-                if ((btl_len_rest % 16) != 0)
-                    padlen = ((btl_len_rest / 16) + 1) * 16; // /* Round up to 16bytes */
+                if ((prd_len_rest % 16) != 0)
+                    padlen = ((prd_len_rest / 16) + 1) * 16; // /* Round up to 16bytes */
                 else
-                    padlen = btl_len_rest;
+                    padlen = prd_len_rest;
 
                 BinaryWriter bw_prd = new BinaryWriter(new FileStream(ox.ProductCodeBinFilePath, FileMode.Append));
                 PadByte[0] = 0xFF;
-                for (int i = 0; i < (padlen - btl_len_rest); i++)
+                for (int i = 0; i < (padlen - prd_len_rest); i++)
                     bw_prd.Write(PadByte, 0, 1);
                 bw_prd.Close();
 
 
                 FileStream p_bin_rst = new FileStream(ox.ProductCodeBinFilePath, FileMode.Open, FileAccess.Read);
-                PBR = new BinaryReader(p_bin_rst);
+                br_prd = new BinaryReader(p_bin_rst);
 
-                btl_len_rest = (int)(p_bin_rst.Length);
+                prd_len_rest = (int)(p_bin_rst.Length);
                 version_index = 0x10;
                 cnt = 0;
                 part_CRC32 = 0;
@@ -246,7 +246,7 @@ namespace Oxpecker_Package_Tool
                 // bytes.
                 crc_index = 0;
 
-                while (btl_len_rest > 0)
+                while (prd_len_rest > 0)
                 {
                     /*	create upper 16bit address info for hex (offset 08010000)	*/
                     p_hex.WriteLine(":020000040801F1");
@@ -284,7 +284,7 @@ namespace Oxpecker_Package_Tool
 
                         for (int j = 0; j < row_num1; j++)
                         {
-                            ch1 = PBR.ReadByte();
+                            ch1 = br_prd.ReadByte();
 
                             check_sum_data[j + 4] = ch1;
                             string hx1 = System.Convert.ToString(ch1, 16);
@@ -296,7 +296,7 @@ namespace Oxpecker_Package_Tool
                             if (hx1.Length == 1)
                                 hx1 = "0" + hx1;
                             p_hex.Write(hx1);
-                            btl_len_rest--;
+                            prd_len_rest--;
                         }
 
                         check_sum_data[row_num1 + 4] = chksum8(row_num1 + 4);
@@ -344,7 +344,7 @@ namespace Oxpecker_Package_Tool
 
                 // The trailer is written only when the whole file was consumed, which the row loop
                 // always ensures after padding.
-                if (btl_len_rest == 0)
+                if (prd_len_rest == 0)
                 {
                     ulong tmpCrc32;
                     upper_address = 0x081FFFE0;
@@ -380,7 +380,7 @@ namespace Oxpecker_Package_Tool
                             // first.
                             if (crc_pad_len == CRC_BYTE)
                             {
-                                tmpCrc32 = GetCRC32Str();
+                                tmpCrc32 = GetCRC32();
                                 part_CRC32 = (UInt32)tmpCrc32;
                                 ch1 = (byte)(part_CRC32 & 0xFF);
 
@@ -409,7 +409,7 @@ namespace Oxpecker_Package_Tool
                 }
 
                 p_bin_rst.Close();
-                PBR.Close();
+                br_prd.Close();
                 p_hex.Close();
                 Console.WriteLine("Project Packaging completed");
 
@@ -418,23 +418,23 @@ namespace Oxpecker_Package_Tool
                 StreamReader b_hex_p = new StreamReader(ox.BootloaderHexFilePath);
                 StreamReader p_hex_p = new StreamReader(ox.ProductCodeHexFilePath);
                 StreamWriter br_combined = new StreamWriter(ox.CombinedHexFilePath);
-                string version_file_contents;
+                string hex_line;
 
                 // The bootloader EOF record is dropped so the combined file has only the
                 // application's EOF at the end.
-                while ((version_file_contents = b_hex_p.ReadLine()) != null)
+                while ((hex_line = b_hex_p.ReadLine()) != null)
                 {
-                    if (version_file_contents != ":00000001FF")
-                        br_combined.WriteLine(version_file_contents);
+                    if (hex_line != ":00000001FF")
+                        br_combined.WriteLine(hex_line);
                 }
-                while ((version_file_contents = p_hex_p.ReadLine()) != null)
+                while ((hex_line = p_hex_p.ReadLine()) != null)
                 {
-                    br_combined.WriteLine(version_file_contents);
+                    br_combined.WriteLine(hex_line);
                 }
                 b_hex_p.Close();
                 p_hex_p.Close();
                 // The loop above leaves this null, so Write adds nothing.
-                br_combined.Write(version_file_contents);
+                br_combined.Write(hex_line);
                 br_combined.Close();
                 /* End of combine process */
 
@@ -466,8 +466,8 @@ namespace Oxpecker_Package_Tool
                     p_hex.Close();
                 if (br_btl != null)
                     br_btl.Close();
-                if (PBR != null)
-                    PBR.Close();
+                if (br_prd != null)
+                    br_prd.Close();
             }
 
             return retval;
@@ -476,7 +476,7 @@ namespace Oxpecker_Package_Tool
         /// <summary>
         /// Standard reflected CRC-32 table, polynomial 0xEDB88320.
         /// </summary>
-        public void GetCRC32Table_()
+        public void BuildCRC32Table()
         {
             Crc32Table = new ulong[256];
             ulong uCRC32;
@@ -500,9 +500,9 @@ namespace Oxpecker_Package_Tool
         /// CRC-32 over CRC32_Buf[0..crc_index), with the usual 0xFFFFFFFF initial value and final
         /// XOR.
         /// </summary>
-        public ulong GetCRC32Str()
+        public ulong GetCRC32()
         {
-            GetCRC32Table_();
+            BuildCRC32Table();
             ulong crc;
             int Len = crc_index, i = 0;
             crc = 0xFFFFFFFF;
