@@ -99,12 +99,11 @@ namespace Oxpecker_Package_Tool
             string touchgfxformalsuffix = @"TouchGFX";
             string touchgfxGuisuffix = @"TouchGFX_Oxpecker";
             string templateConfigurationFile;
-            string templatesubpath =  _templateConfigurationFileName;
             // The TouchGFX folder is tested first, so a root holding both folders counts as a
             // vendor package.
             string vendorpkgcode = Path.Combine(rootfolder, touchgfxformalsuffix);
             string zebrapkgcode = Path.Combine(rootfolder, touchgfxGuisuffix);
-            templateConfigurationFile = Path.Combine(rootfolder, templatesubpath);
+            templateConfigurationFile = Path.Combine(rootfolder, _templateConfigurationFileName);
             if (Directory.Exists(vendorpkgcode))
             {
                 _packagetype = PackageType.vendorpkg;

@@ -70,15 +70,11 @@ namespace Oxpecker_Package_Tool
                 string versionfileinputpath = System.IO.Path.Combine(_foldername, constants.OxpeckerVersionFile);
 
                 OxVersion ox = new OxVersion(versionfileinputpath, constants);
-                byte[] btl_file_name = new byte[20];
-                byte[] product_file_name = new byte[20];
-                byte[] combined_file_name = new byte[20];
-
                 // Tag example: name BAAFIS00-002-R07M0.hex and version 7 give "...M0.hex07"; only
                 // the first 16 bytes are used, so a shorter name would run past the array end.
-                btl_file_name = System.Text.Encoding.ASCII.GetBytes(ox.BootloaderHexFileName + ox.BootloaderVersion_Dec.ToString("X2"));
-                product_file_name = System.Text.Encoding.ASCII.GetBytes(ox.ProductCodeHexFileName + ox.ProductVersion_Dec.ToString("X2"));
-                combined_file_name = System.Text.Encoding.ASCII.GetBytes(ox.CombinedHexFileName + ox.CombinedVersion_Dec.ToString("X2"));
+                byte[] btl_file_name = System.Text.Encoding.ASCII.GetBytes(ox.BootloaderHexFileName + ox.BootloaderVersion_Dec.ToString("X2"));
+                byte[] product_file_name = System.Text.Encoding.ASCII.GetBytes(ox.ProductCodeHexFileName + ox.ProductVersion_Dec.ToString("X2"));
+                byte[] combined_file_name = System.Text.Encoding.ASCII.GetBytes(ox.CombinedHexFileName + ox.CombinedVersion_Dec.ToString("X2"));
                 b_hex = new StreamWriter(ox.BootloaderHexFilePath);
                 p_hex = new StreamWriter(ox.ProductCodeHexFilePath);
 
@@ -172,8 +168,7 @@ namespace Oxpecker_Package_Tool
                             // of bytes 0x3000–0xFFFB, stored low byte first.
                             if (btl_len == CRC_BYTE)
                             {
-                                ulong tmpCrc32 = GetCRC32();
-                                part_CRC32 = (UInt32)tmpCrc32;
+                                part_CRC32 = (UInt32)GetCRC32();
                                 ch1 = (byte)(part_CRC32 & 0xFF);
                             }
                             else if (btl_len < CRC_BYTE)
@@ -324,7 +319,6 @@ namespace Oxpecker_Package_Tool
                             p_hex.Write(hx1);
 
                             check_sum_data[6] = chksum8(6);
-                            check_sum_data[5] = (byte)((upper_address >> 16) & 0xFF);
                             hx1 = System.Convert.ToString(check_sum_data[6], 16);
                             if (hx1.Length == 1)
                                 hx1 = "0" + hx1;
@@ -346,7 +340,6 @@ namespace Oxpecker_Package_Tool
                 // always ensures after padding.
                 if (prd_len_rest == 0)
                 {
-                    ulong tmpCrc32;
                     upper_address = 0x081FFFE0;
 
                     /* pad crc32 and spare area 081FFFE0-081FFFFF */
@@ -380,8 +373,7 @@ namespace Oxpecker_Package_Tool
                             // first.
                             if (crc_pad_len == CRC_BYTE)
                             {
-                                tmpCrc32 = GetCRC32();
-                                part_CRC32 = (UInt32)tmpCrc32;
+                                part_CRC32 = (UInt32)GetCRC32();
                                 ch1 = (byte)(part_CRC32 & 0xFF);
 
                             }
@@ -504,10 +496,10 @@ namespace Oxpecker_Package_Tool
         {
             BuildCRC32Table();
             ulong crc;
-            int Len = crc_index, i = 0;
+            int i = 0;
             crc = 0xFFFFFFFF;
 
-            for (; i < Len; i++)
+            for (; i < crc_index; i++)
             {
                 crc = (crc >> 8) ^ Crc32Table[(crc & 0xFF) ^ CRC32_Buf[i]];
             }
@@ -523,16 +515,12 @@ namespace Oxpecker_Package_Tool
             UInt32 sum;
             UInt16 idx;
             Byte chksum8;
-            byte[] temp_buf = new byte[256];
-
-            for (idx = 0; idx < len; idx++)
-                temp_buf[idx] = check_sum_data[idx];
 
             idx = 0;
             sum = 0;
             while (len > 0)
             {
-                chksum8 = temp_buf[idx++];
+                chksum8 = check_sum_data[idx++];
                 sum += chksum8;
                 len--;
             }
