@@ -175,7 +175,7 @@ namespace Oxpecker_Package_Tool
                             {
                                 // btl_len 3, 2, 1 give shifts of 8, 16, 24, emitting CRC bytes 1
                                 // to 3.
-                                ch1 = (byte)((part_CRC32 >> (((4 - btl_len) * 8))) & 0xFF);
+                                ch1 = (byte)((part_CRC32 >> (((CRC_BYTE - btl_len) * 8))) & 0xFF);
                             }
                             check_sum_data[j + 4] = ch1;
                             string hx1 = System.Convert.ToString(ch1, 16);
@@ -379,7 +379,7 @@ namespace Oxpecker_Package_Tool
                             }
                             else if (crc_pad_len < CRC_BYTE)
                             {
-                                ch1 = (byte)((part_CRC32 >> (((4 - crc_pad_len) * 8))) & 0xFF);
+                                ch1 = (byte)((part_CRC32 >> (((CRC_BYTE - crc_pad_len) * 8))) & 0xFF);
                             }
                             else
                                 CRC32_Buf[crc_index++] = ch1;
