@@ -9,21 +9,21 @@ namespace Oxpecker_Package_Tool
     public class Constants
     {
         //Constants specified for Oxpecker
-        private const string _ofcbootloaderPrefixString = "BAAFI";
         /// <summary>
         /// The vendor-package flag is forced on in processTemplateConfig so the bootloader name
         /// never comes from a version entry for vendor packages; these three prefixes start the
         /// template file names built there.
         /// </summary>
+        private const string _ofcbootloaderPrefixString = "BAAFI";
         private const string _ofcproductCodePrefixString = "PAAFI";
         private const string _ofccombinedcodePrefixString = "CAAFI";
 
         //*****************Editables*********************/
-        private const string _bootloaderFilePrefix = "BAAFIS00-002-R"; //Type(2)Version(2)LCRelease(2)-SVN No(3)
         /// <summary>
         /// Default names are prefix + two-digit decimal version + suffix, e.g. version 7 gives
         /// BAAFIS00-002-R07M0.hex.
         /// </summary>
+        private const string _bootloaderFilePrefix = "BAAFIS00-002-R"; //Type(2)Version(2)LCRelease(2)-SVN No(3)
         private const string _productCodeFilePrefix = "PAAFIS00-002-R";
         private const string _combinedFilePrefix = "CAAFIS00-002-R";
 
@@ -40,7 +40,7 @@ namespace Oxpecker_Package_Tool
 
         /// <summary>
         /// When this file exists in the root folder, its names replace the version-file names and
-        /// the defaults below are not used.
+        /// the defaults above are not used.
         /// </summary>
         private const string _templateConfigurationFileName = @"OxpeckerTemplateConfig.xml";
         private bool _templateConfigurationValid;
@@ -79,7 +79,8 @@ namespace Oxpecker_Package_Tool
         };
 
         /// <summary>
-        /// Not read by the shown checks; ReleaseTypeRuleCheck uses NotTemplateReleaseTypeList only.
+        /// The label and suffix lists are not read; ReleaseTypeRuleCheck uses only
+        /// NotTemplateReleaseTypeList.
         /// </summary>
         private string[] NotTemplateReleaseTypeList = { "S" }; //Never allowed
         private string[] NotTemplateReleaseLabelList = { "N" };//Notallowed for Product,combined
